@@ -293,7 +293,7 @@ namespace HealthControl
                         readerState[i].szReader = ReaderList[i];
                         readerState[i].dwCurrentState = READER_STATE_UNWARE;
 
-                        if ((ErrorCode = SCardGetStatusChange(ContextHandle, READER_STATE_UNWARE, readerState, 1)) != 0)
+                        if ((ErrorCode = SCardGetStatusChange(ContextHandle, READER_STATE_UNWARE, readerState, (uint)(i + 1))) != 0)
                         {
                         }
                         else
@@ -543,8 +543,7 @@ namespace HealthControl
         /// <returns>String with length always multiple by 2 ["A"->"0A"]</returns>
         public static string BytesToHex(byte[] ba, int start, int length)
         {
-            if (length < ba.Length)
-                Array.Resize(ref ba, length);
+            ba = new ArraySegment<byte>(ba, start, Math.Min(length, ba.Length - start)).ToArray();
 
             int tmp_length = 0;
             string tmp_separator = "";
@@ -746,7 +745,7 @@ namespace HealthControl
                 hexName = BytesToHex(buffer, i);
             }
 
-            return hexName.PadRight(32, 'F');
+            return hexName.Replace(" ", "").PadRight(32, 'F');
         }
 
         public static string ComposeADNNumber(string phone)
@@ -792,7 +791,7 @@ namespace HealthControl
                 hexPhone = BytesToHex(buffer, i);
             }
 
-            return hexPhone.PadRight(32, 'F');
+            return hexPhone.Replace(" ", "").PadRight(32, 'F');
         }
         #endregion ADN
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using HealthControl;
 using Xunit;
 
@@ -15,11 +14,15 @@ public class CardTests
 
     static void Readers(params string[] lines) => File.WriteAllLines("winscard.txt", lines);
 
-    static void Connect(string card)
+    static void Establish(string card)
     {
         Readers(Empty, card);
         getHealthCard.SCardEstablishContext(getHealthCard.SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, ref getHealthCard.ContextHandle);
-        getHealthCard.ListReaders();
+    }
+
+    static void Connect(string card)
+    {
+        Establish(card);
         Assert.Equal(0, getHealthCard.ConnectCard("Reader 1"));
     }
 
@@ -55,8 +58,7 @@ public class CardTests
     [Fact]
     public void ReaderHelpersListAndConnect()
     {
-        Readers(Empty, T1Card);
-        getHealthCard.SCardEstablishContext(getHealthCard.SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, ref getHealthCard.ContextHandle);
+        Establish(T1Card);
         Assert.Equal(new[] { Empty, "Reader 1" }, getHealthCard.ListReaders());
         Assert.Equal(new[] { "NHI IC Card" }, getHealthCard.ListCards());
         Assert.Equal("Error #80100069", Assert.Throws<Exception>(() => getHealthCard.ConnectCard(Empty)).Message);

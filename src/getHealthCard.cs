@@ -441,9 +441,8 @@ namespace HealthControl
                 SW2 = RecvBuffer[RecvLength + 1];
                 SW12 = (SW1 << 8) | SW2;
 
-                if (IsDebugMode)
-                    if (check)
-                        CheckSW12();
+                if (check)
+                    CheckSW12();
             }
             else
             {
@@ -614,9 +613,10 @@ namespace HealthControl
                 remainder = t >> 7;
                 sb.Append((char)(t & 0x7f));
 
-                if (7 == remainderIndex && 0 != remainder)
+                if (7 == remainderIndex)
                 {
-                    sb.Append((char)(remainder));
+                    if (0 != remainder || sb.Length < len)
+                        sb.Append((char)(remainder));
                     remainderIndex = remainder = 0;
                 }
             }
@@ -762,6 +762,7 @@ namespace HealthControl
                 buffer.Initialize();
                 char first_char = chars[0];
                 int offset = 0;
+                buffer[0] = 1; // the length counts the TON/NPI byte too
                 buffer[1] = 0x81;
 
                 if (first_char == '+')

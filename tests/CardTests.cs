@@ -73,15 +73,7 @@ public class CardTests
         getHealthCard.TransmitAPDU(SelectNhi);
         AssertRecord(getHealthCard.TransmitAPDU("00CA1100020000"));
         Assert.Equal(0x9000, getHealthCard.SW12);
-        getHealthCard.IsDebugMode = true;
-        try
-        {
-            Assert.Equal("(6A82) Error.", Assert.Throws<Exception>(() => getHealthCard.TransmitAPDU(SelectOther, true)).Message);
-        }
-        finally
-        {
-            getHealthCard.IsDebugMode = false;
-        }
+        Assert.Equal("(6A82) Error.", Assert.Throws<Exception>(() => getHealthCard.TransmitAPDU(SelectOther, true)).Message);
     }
 
     [Fact]

@@ -28,7 +28,7 @@ public class ConverterTests
     [Fact]
     public void AdnRecordsHoldNameAndNumber()
     {
-        Assert.Equal("416C696365FFFFFFFFFFFFFFFFFFFFFF05819021436587FFFFFFFFFFFFFFFFFF", getHealthCard.ComposeADN("Alice", "0912345678"));
+        Assert.Equal("416C696365FFFFFFFFFFFFFFFFFFFFFF06819021436587FFFFFFFFFFFFFFFFFF", getHealthCard.ComposeADN("Alice", "0912345678"));
         Assert.Equal("80738B5C0F660E".PadRight(32, 'F'), getHealthCard.ComposeADNName("王小明"));
         Assert.Equal("810AE76162636465666768698B".PadRight(32, 'F'), getHealthCard.ComposeADNName("abcdefghi王"));
         Assert.Equal(new string('F', 32), getHealthCard.ComposeADNNumber("abc"));

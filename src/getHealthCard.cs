@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace HealthControl
 {
-    [GuidAttribute("0E7F8371-C6CF-4B63-9CEC-9321150A3BA4"), ComVisible(true)]
+    [Guid("0E7F8371-C6CF-4B63-9CEC-9321150A3BA4"), ComVisible(true)]
     public class getHealthCard
     { 
         #region PCSC Helper
@@ -251,7 +251,7 @@ namespace HealthControl
         /// </returns>
         [DllImport("winscard.dll", EntryPoint = "SCardGetStatusChangeW", CharSet = CharSet.Unicode)]
         public static extern int SCardGetStatusChange(uint hContext, uint dwTimeout,
-            [In, Out] getHealthCard.SCARD_READERSTATE[] rgReaderStates, uint cReaders);
+            [In, Out] SCARD_READERSTATE[] rgReaderStates, uint cReaders);
 
         [DllImport("winscard.dll", EntryPoint = "SCardTransmit")]
         public static extern int SCardTransmit(uint hCard,

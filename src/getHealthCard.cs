@@ -272,7 +272,6 @@ namespace HealthControl
 
         public string getCardPid()
         {
-            string pid = string.Empty;
             SendPci.cbPciLength = 8;
             RecvPci.cbPciLength = 8;
 
@@ -291,12 +290,9 @@ namespace HealthControl
                     for (int i = 0; i < nReaders && iReader < 0; ++i)
                     {
                         readerState[i].szReader = ReaderList[i];
-                        readerState[i].dwCurrentState = READER_STATE_UNWARE;
+                        readerState[i].dwCurrentState = SCARD_STATE_UNAWARE;
 
-                        if ((ErrorCode = SCardGetStatusChange(ContextHandle, READER_STATE_UNWARE, readerState, (uint)(i + 1))) != 0)
-                        {
-                        }
-                        else
+                        if ((ErrorCode = SCardGetStatusChange(ContextHandle, 0, readerState, (uint)(i + 1))) == 0)
                         {
                             nState = readerState[i].dwEventState;
                             readerState[i].dwCurrentState = nState;
@@ -309,13 +305,9 @@ namespace HealthControl
 
                     ConnectCard();
 
-                    string cardInfo = string.Empty;
-
                     TransmitAPDU("00A4040010D1580000010000000000000000001100", false);
                     TransmitAPDU("00CA1100020000", false);
-                    cardInfo = Encoding.Default.GetString(RecvBuffer, 32, 10);
-                    
-                    pid = cardInfo;
+                    string pid = Encoding.Default.GetString(RecvBuffer, 32, 10);
                     DisconnectCard();
                     return pid;
                 }

@@ -654,10 +654,10 @@ namespace HealthControl
 
         public static string ComposeADNName(string name)
         {
-            if (name.Length > MAXIMUM_SMARTCARD_READERS) name = name.Remove(MAXIMUM_SMARTCARD_READERS);
+            if (name.Length > 16) name = name.Remove(16);
 
             char[] chars = name.ToCharArray();
-            byte[] buffer = new byte[MAXIMUM_SMARTCARD_READERS];
+            byte[] buffer = new byte[16];
 
             string hexName = string.Empty;
 
@@ -675,7 +675,7 @@ namespace HealthControl
                 if (ascii)
                 {
                     buffer = Encoding.ASCII.GetBytes(chars);
-                    hexName = BytesToHex(buffer, MAXIMUM_SMARTCARD_READERS);
+                    hexName = BytesToHex(buffer, 16);
                     break;
                 }
 
@@ -714,7 +714,7 @@ namespace HealthControl
                         buffer[3] = (byte)(base_address & 0xff);
                         i = 4;
                     }
-                    for (j = 0; i < MAXIMUM_SMARTCARD_READERS && j < chars.Length; ++i, ++j)
+                    for (j = 0; i < 16 && j < chars.Length; ++i, ++j)
                     {
                         var ch = chars[j];
                         if (ch > ASCII)
@@ -746,7 +746,7 @@ namespace HealthControl
 
             string hexPhone = string.Empty;
 
-            byte[] buffer = new byte[MAXIMUM_SMARTCARD_READERS];
+            byte[] buffer = new byte[16];
 
             if (Regex.IsMatch(phone, @"^\+?[0-9]+([p\*][0-9]*)*$", RegexOptions.IgnoreCase))
             {
@@ -764,7 +764,7 @@ namespace HealthControl
                 }
 
                 int i = 2, n = 0;
-                for (; i < MAXIMUM_SMARTCARD_READERS; i += n, n ^= 1)
+                for (; i < 16; i += n, n ^= 1)
                 {
                     if (offset < chars.Length)
                     {

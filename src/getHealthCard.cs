@@ -356,10 +356,8 @@ namespace HealthControl
             ErrorCode = SCardListCards(0, null, null, 0, buf, ref bufsize);
             CheckCode(ErrorCode);
 
-            string ReaderNames = Encoding.Unicode.GetString(buf);
-            string[] ret = ReaderNames.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
-
-            return ret;
+            string CardNames = Encoding.Unicode.GetString(buf);
+            return CardNames.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public static string[] ListReaders()
@@ -376,8 +374,7 @@ namespace HealthControl
             CheckCode(ErrorCode);
 
             string ReaderNames = Encoding.Unicode.GetString(buf);
-            string[] ret = ReaderNames.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
-            return ret;
+            return ReaderNames.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
         }
         #endregion Reader Funtions
         #region APDU
@@ -625,7 +622,7 @@ namespace HealthControl
 
             var ret = new List<byte>(val.Length);
 
-            int n1, n2, i2;
+            int n1, i2;
             for (int i = 0, i1 = 0; i < val.Length; ++i)
             {
                 n1 = val[i];
@@ -665,7 +662,6 @@ namespace HealthControl
             const char ASCII = '\x007f';
 
             int base_address = NONE;
-            uint n;
             int i, j;
             bool ascii = false;
 
@@ -690,8 +686,7 @@ namespace HealthControl
                         {
                             if (base_address == NONE)
                             {
-                                n = ch;
-                                base_address = (int)(n & 0xff80);
+                                base_address = ch & 0xff80;
                             }
                             else
                                 stillUCS2i &= (base_address == (ch & 0xff80));
@@ -791,10 +786,9 @@ namespace HealthControl
         #region NHI
         private static string NHI()
         {
-            string cardInfo = string.Empty;
             TransmitAPDU("00A4040010D1580000010000000000000000001100", false);
             TransmitAPDU("00CA1100020000", false);
-            return cardInfo = Encoding.Default.GetString(RecvBuffer, 32, 10);
+            return Encoding.Default.GetString(RecvBuffer, 32, 10);
         }
         #endregion NHI
         #endregion APDU

@@ -263,7 +263,7 @@ namespace HealthControl
             ref uint pcbRecvLength);
         #endregion
 
-        #endregion Setup
+        #endregion PCSC Helper
         #region Common
         public string GetTodayDateString()
         {
@@ -318,7 +318,7 @@ namespace HealthControl
             }
         }
         #endregion Common
-        #region Reader Funtions
+        #region Reader Functions
         public static int ConnectCard(params string[] readerName)
         {
             if (0 == ContextHandle)
@@ -376,7 +376,7 @@ namespace HealthControl
             string ReaderNames = Encoding.Unicode.GetString(buf);
             return ReaderNames.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
         }
-        #endregion Reader Funtions
+        #endregion Reader Functions
         #region APDU
         public static void CheckCode(int ecode)
         {

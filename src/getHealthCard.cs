@@ -305,9 +305,7 @@ namespace HealthControl
 
                     ConnectCard();
 
-                    TransmitAPDU("00A4040010D1580000010000000000000000001100", false);
-                    TransmitAPDU("00CA1100020000", false);
-                    string pid = Encoding.Default.GetString(RecvBuffer, 32, 10);
+                    string pid = NHI();
                     DisconnectCard();
                     return pid;
                 }
